@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Brabevel.Common.Wpf;
+using Efk.Common.Wpf;
 
 namespace ProgramPicker
 {

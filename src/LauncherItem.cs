@@ -321,7 +321,7 @@ namespace ProgramPicker
             else
             {
                 uint processId;
-                uint threadProcessId = Brabevel.Common.Wpf.Interop.GetWindowThreadProcessId(thumb.Handle, out processId);
+                uint threadProcessId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(thumb.Handle, out processId);
 
                 var process = System.Diagnostics.Process.GetProcessById((int)processId);
                 var isAdmin = IsUserAdministrator(process);

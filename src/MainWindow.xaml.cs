@@ -1,4 +1,4 @@
-using Brabevel.Common.Wpf;
+using Efk.Common.Wpf;
 using GalaSoft.MvvmLight.Command;
 using Hardcodet.Wpf.TaskbarNotification;
 using System;

@@ -1,5 +1,5 @@
 namespace ProgramPicker {
-    using Brabevel.Common.Wpf;
+    using Efk.Common.Wpf;
     using System;
     using System.CodeDom.Compiler;
     using System.Collections.Generic;

@@ -5,7 +5,7 @@ using System.Text;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Collections.Specialized;
-using Brabevel.Common.Wpf;
+using Efk.Common.Wpf;
 using System.Windows;
 
 namespace ProgramPicker
@@ -1069,7 +1069,7 @@ namespace ProgramPicker
         protected virtual void OnGroupChanged(int increment)
         {
             if (GroupChanged != null)
-                GroupChanged(this, new Brabevel.Common.Wpf.EventArgs<int>(increment));
+                GroupChanged(this, new Efk.Common.Wpf.EventArgs<int>(increment));
         }
     }
 

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using Brabevel.Common.Wpf;
+using Efk.Common.Wpf;
 using WindowsInput;
 
 namespace ProgramPicker
