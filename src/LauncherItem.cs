@@ -223,16 +223,16 @@ namespace ProgramPicker
                     return (group * 10) + (8 + extra);
                 else if (key == System.Windows.Input.Key.F10)
                 {
-                    // F10 returns the fixed values 20 and 21 here, with no group offset added.
-                    // GetActualIndex turns these into slots 29 and 39, the last tile of groups 2
-                    // and 3 on the first page.
+                    // F10 of groups 2 and 3 gives 20 and 21 past the page's offset. GetActualIndex
+                    // turns these into slots 29 and 39, the last tile of groups 2 and 3 on that
+                    // page.
                     if (subGroup == 2)
                     {
-                        return 20;
+                        return ((group - subGroup) * 10) + 20;
                     }
                     else if (subGroup == 3)
                     {
-                        return 21;
+                        return ((group - subGroup) * 10) + 21;
                     }
                     else
                     {

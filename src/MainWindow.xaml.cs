@@ -619,7 +619,7 @@ namespace ProgramPicker
                             LauncherItem tooExpand = LauncherItems.getInstance().All.FirstOrDefault(li => li.RunLink == thumb.LauncherItem.RunLink);
                             // The stored item is looked up by RunLink, and the tiles refresh only
                             // when ExpandTiles reports a change.
-                            if (tooExpand != null && tooExpand.ExpandTiles(dontAskUserIfMoving: true))
+                            if (tooExpand != null && tooExpand.ExpandTiles(isTemporary: true))
                             {
                                 this.RefreshTiles(true);
                             }
@@ -2504,7 +2504,7 @@ namespace ProgramPicker
 
             Thumb thumb = this.viewModel.ThumbEditPageTitle;
             if (thumb.PageNumber != null)
-                Pages.SetPageText(thumb.PageNumber.Value, editJustText, setFirstTime: true, numberOfLetters: this.viewModel.ThumbEditPageTitle.LettersPerPageNumber);
+                Pages.SetPageText(thumb.PageNumber.Value, editJustText, save: true, lettersPerPage: this.viewModel.ThumbEditPageTitle.LettersPerPageNumber);
             else if (thumb.LauncherItem != null)
             {
                 LauncherItem li = LauncherItems.getInstance().All.FirstOrDefault(l => l.RunLink == thumb.LauncherItem.RunLink);

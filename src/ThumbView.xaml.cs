@@ -160,7 +160,7 @@ namespace ProgramPicker
       
     }
 
-    public static bool FocusWindow(IntPtr handle, bool activate)
+    public static bool FocusWindow(IntPtr handle, bool activate = true)
     {
       if (handle != IntPtr.Zero)
       {

@@ -699,10 +699,10 @@ namespace ProgramPicker
                                     thumbFromLauncherItem.ChildThumbs.Resume();
                                 }
 
-                                // A non-AutoUpdate item with no chosen window and several running
+                                // An expanded item with no chosen window and several running
                                 // windows is split. The first window goes to the item's own slot,
                                 // and each further window gets a copy of the item at Index + n.
-                                if (launcherItem.ChildrenState != LauncherItem.ChildrenStateEnum.AutoUpdate && launcherItem.SelectedLauncherThumb == null && thumbFromLauncherItem.ChildThumbs.Count > 1)
+                                if (launcherItem.ChildrenState != Thumb.ChildThumbState.Collapsed && launcherItem.SelectedLauncherThumb == null && thumbFromLauncherItem.ChildThumbs.Count > 1)
                                 {
                                     for (int n = 0; n < thumbFromLauncherItem.ChildThumbs.Count; ++n)
                                     {

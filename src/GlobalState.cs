@@ -1,0 +1,55 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace ProgramPicker
+{
+    /// <summary>
+    /// The last window of another program that was active: the one the picker and Quick Snap act
+    /// on.
+    /// </summary>
+    public static class GlobalState
+    {
+        private static readonly int ownProcessId = Process.GetCurrentProcess().Id;
+        private static IntPtr lastValidHWND = IntPtr.Zero;
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
+
+        /// <summary>
+        /// Raised (with a null sender) when LastValidHWND changes.
+        /// </summary>
+        public static event EventHandler Changed;
+
+        public static IntPtr LastValidHWND
+        {
+            get { return lastValidHWND; }
+            set
+            {
+                if (lastValidHWND != value)
+                {
+                    lastValidHWND = value;
+                    Changed?.Invoke(null, EventArgs.Empty);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The foreground window when it belongs to another process, else LastValidHWND
+        /// (IntPtr.Zero when there has been none).
+        /// </summary>
+        public static IntPtr getActiveHWND()
+        {
+            IntPtr foreground = GetForegroundWindow();
+            if (foreground != IntPtr.Zero)
+            {
+                uint processId;
+                IconHelper.GetWindowThreadProcessId(foreground, out processId);
+                if (processId != 0 && processId != ownProcessId)
+                    return foreground;
+            }
+
+            return LastValidHWND;
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using Efk.Common.Wpf;
+using Xunit;
+
+namespace ProgramPicker.Tests
+{
+    public class CommandLineParamsTests : ProgramPickerTestBase
+    {
+        [Fact]
+        public void AFileNameSavedByOneCopyIsReadByTheNextLoad()
+        {
+            var sent = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
+            sent.Value.Filename = @"C:\Notes\todo.txt";
+            sent.Save();
+
+            var received = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
+
+            Assert.Equal(@"C:\Notes\todo.txt", received.Value.Filename);
+        }
+    }
+}
