@@ -21,8 +21,6 @@ namespace Brabevel.Keyboard
 
         public KeyboardHookListener(GlobalHooker hooker)
         {
-            if (hooker == null) throw new ArgumentNullException(nameof(hooker));
-
             this.hooker = hooker;
             this.dispatcher = Dispatcher.CurrentDispatcher;
         }
