@@ -229,7 +229,7 @@ namespace ProgramPicker
         public static bool IsAlreadyMaximised(IntPtr hwnd)
         {
             DWM.WindowPlacement wp;
-            if (DWM.GetWindowPlacement(GlobalState.LastValidHWND, out wp))
+            if (DWM.GetWindowPlacement(hwnd, out wp))
             {
                 if (wp.ShowCmd == 3 ||
                    wp.ShowCmd == 3)
