@@ -1,3 +1,4 @@
+using System.IO;
 using Efk.Common.Wpf;
 using Xunit;
 
@@ -15,6 +16,19 @@ namespace ProgramPicker.Tests
             var received = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
 
             Assert.Equal(@"C:\Notes\todo.txt", received.Value.Filename);
+        }
+
+        [Fact]
+        public void AnUnreadableFileLoadsAsANewValue()
+        {
+            var sent = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
+            sent.Value.Filename = "pinned.txt";
+            sent.Save();
+            File.WriteAllText(Path.Combine(AppData, "ProgramPicker", CommandLineParams.UniqueName + ".xml"), "<CommandLinePar");
+
+            var received = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
+
+            Assert.Null(received.Value.Filename);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using Efk.Common.Wpf;
 using Xunit;
 
@@ -6,9 +7,11 @@ namespace ProgramPicker.Tests
     public class SettingsTests : ProgramPickerTestBase
     {
         [Fact]
-        public void AFreshSettingsHasTheFirstRunDefaults()
+        public void AFirstRunWithoutASettingsFileHasTheDefaults()
         {
-            var settings = new Settings();
+            File.Delete(Path.Combine(AppData, "ProgramPicker", "settings.xml"));
+
+            var settings = OptionFile<Settings>.Load("settings").Value;
 
             Assert.Equal(TileOrder.AltTab, settings.TileOrder);
             Assert.Equal(TilePerRow.Tiles4, settings.TilePerRow);
@@ -54,6 +57,21 @@ namespace ProgramPicker.Tests
 
             settings.UpdateLaunchMode(mode);
             Assert.Equal(1, changed);
+        }
+
+        [Fact]
+        public void TheSettingsWindowsSaveAndCloseStoresItsValues()
+        {
+            var viewModel = new SettingsViewModel();
+            bool closed = false;
+            viewModel.Closed += (s, e) => closed = true;
+            viewModel.LaunchKey = LaunchKey.PauseBreak;
+
+            viewModel.SaveAndExitCommand.Execute(null);
+
+            Assert.True(closed);
+            Assert.Equal(LaunchKey.PauseBreak, Settings.getInstance().LaunchKey);
+            Assert.Equal(LaunchKey.PauseBreak, OptionFile<Settings>.Load("settings").Value.LaunchKey);
         }
     }
 }
