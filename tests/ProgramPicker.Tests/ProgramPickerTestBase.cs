@@ -23,14 +23,11 @@ namespace ProgramPicker.Tests
             Directory.CreateDirectory(AppData);
             Environment.SetEnvironmentVariable("APPDATA", AppData);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+            var presentationCore = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("PresentationCore"), AssemblyBuilderAccess.Run);
+            presentationCore.DefineDynamicModule("PresentationCore")
+                .DefineType("System.Windows.Media.Imaging.BitmapSource", TypeAttributes.Public).CreateType();
             AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
-            {
-                if (!e.Name.StartsWith("PresentationCore,")) return null;
-                var assembly = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("PresentationCore"), AssemblyBuilderAccess.Run);
-                var module = assembly.DefineDynamicModule("PresentationCore");
-                module.DefineType("System.Windows.Media.Imaging.BitmapSource", TypeAttributes.Public).CreateType();
-                return assembly;
-            };
+                e.Name.StartsWith("PresentationCore,") ? presentationCore : null;
         }
     }
 }
