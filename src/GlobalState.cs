@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
+using Efk.Common.Wpf;
 
 namespace ProgramPicker
 {
@@ -12,9 +12,6 @@ namespace ProgramPicker
     {
         private static readonly int ownProcessId = Process.GetCurrentProcess().Id;
         private static IntPtr lastValidHWND = IntPtr.Zero;
-
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetForegroundWindow();
 
         /// <summary>
         /// Raised (with a null sender) when LastValidHWND changes.
@@ -40,7 +37,7 @@ namespace ProgramPicker
         /// </summary>
         public static IntPtr getActiveHWND()
         {
-            IntPtr foreground = GetForegroundWindow();
+            IntPtr foreground = Interop.GetForegroundWindow();
             if (foreground != IntPtr.Zero)
             {
                 uint processId;

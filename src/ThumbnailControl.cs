@@ -27,27 +27,11 @@ namespace ProgramPicker
         private const int DWM_TNP_VISIBLE = 0x00000008;
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct POINT
-        {
-            public int X;
-            public int Y;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
         private struct DWM_THUMBNAIL_PROPERTIES
         {
             public int dwFlags;
-            public RECT rcDestination;
-            public RECT rcSource;
+            public DWM.Rect rcDestination;
+            public DWM.Rect rcSource;
             public byte opacity;
             [MarshalAs(UnmanagedType.Bool)]
             public bool fVisible;
@@ -66,11 +50,7 @@ namespace ProgramPicker
 
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
-
-        [DllImport("user32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool ClientToScreen(IntPtr hWnd, ref POINT lpPoint);
+        private static extern bool ClientToScreen(IntPtr hWnd, ref DWM.Point lpPoint);
 
         private IntPtr thumbnail = IntPtr.Zero;
         private HwndSource target;
@@ -141,11 +121,11 @@ namespace ProgramPicker
                 Point bottomRight = toDevice.Transform(bounds.BottomRight);
 
                 // The offset of the client area within the window rectangle.
-                POINT client = new POINT();
-                RECT window;
+                DWM.Point client = new DWM.Point();
+                DWM.Rect window;
                 int offsetX = 0;
                 int offsetY = 0;
-                if (ClientToScreen(target.Handle, ref client) && GetWindowRect(target.Handle, out window))
+                if (ClientToScreen(target.Handle, ref client) && DWM.GetWindowRect(target.Handle, out window))
                 {
                     offsetX = client.X - window.Left;
                     offsetY = client.Y - window.Top;
