@@ -26,7 +26,8 @@ namespace ProgramPicker
                 if (lastValidHWND != value)
                 {
                     lastValidHWND = value;
-                    Changed?.Invoke(null, EventArgs.Empty);
+                    if (Changed != null)
+                        Changed(null, EventArgs.Empty);
                 }
             }
         }

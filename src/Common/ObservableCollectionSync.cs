@@ -60,18 +60,6 @@ namespace Efk.Common.Wpf
                         RemoveTarget(e.OldStartingIndex);
                     break;
 
-                case NotifyCollectionChangedAction.Replace:
-                    if (e.OldStartingIndex < 0 || e.OldStartingIndex != e.NewStartingIndex)
-                    {
-                        Rebuild();
-                        break;
-                    }
-                    for (int i = 0; i < e.OldItems.Count; i++)
-                        RemoveTarget(e.OldStartingIndex);
-                    for (int i = 0; i < e.NewItems.Count; i++)
-                        InsertTarget(e.NewStartingIndex + i, (TSource)e.NewItems[i]);
-                    break;
-
                 case NotifyCollectionChangedAction.Move:
                     if (e.OldStartingIndex < 0 || e.NewStartingIndex < 0 || e.OldItems.Count != 1)
                     {
@@ -106,36 +94,48 @@ namespace Efk.Common.Wpf
         }
 
         /// <summary>
-        /// Matches the whole source again: a target whose source item is still there is kept,
-        /// the others are dropped (before new ones are made, so they can be reused), and one Reset
-        /// is raised.
+        /// Matches the whole source again: a target whose source item is still there is kept, in
+        /// the item's new place (old targets are looked up by their source item, in order, so this
+        /// takes time in step with the count), the others are dropped (before new ones are made, so
+        /// they can be reused), and one Reset is raised.
         /// </summary>
         private void Rebuild()
         {
-            List<TSource> oldSources = new List<TSource>(sources);
             List<TTarget> oldTargets = new List<TTarget>(Items);
             List<TSource> newSources = new List<TSource>(enumerableCollection);
             TTarget[] newTargets = new TTarget[newSources.Count];
             bool[] kept = new bool[newSources.Count];
-            EqualityComparer<TSource> comparer = EqualityComparer<TSource>.Default;
+            bool[] oldKept = new bool[oldTargets.Count];
+
+            Dictionary<TSource, Queue<int>> oldIndexes = new Dictionary<TSource, Queue<int>>();
+            for (int j = 0; j < sources.Count; j++)
+            {
+                Queue<int> indexes;
+                if (!oldIndexes.TryGetValue(sources[j], out indexes))
+                {
+                    indexes = new Queue<int>();
+                    oldIndexes.Add(sources[j], indexes);
+                }
+                indexes.Enqueue(j);
+            }
 
             for (int i = 0; i < newSources.Count; i++)
             {
-                for (int j = 0; j < oldSources.Count; j++)
+                Queue<int> indexes;
+                if (oldIndexes.TryGetValue(newSources[i], out indexes) && indexes.Count > 0)
                 {
-                    if (comparer.Equals(oldSources[j], newSources[i]))
-                    {
-                        newTargets[i] = oldTargets[j];
-                        kept[i] = true;
-                        oldSources.RemoveAt(j);
-                        oldTargets.RemoveAt(j);
-                        break;
-                    }
+                    int j = indexes.Dequeue();
+                    newTargets[i] = oldTargets[j];
+                    kept[i] = true;
+                    oldKept[j] = true;
                 }
             }
 
-            foreach (TTarget dropped in oldTargets)
-                OnRemoved(dropped);
+            for (int j = 0; j < oldTargets.Count; j++)
+            {
+                if (!oldKept[j])
+                    OnRemoved(oldTargets[j]);
+            }
 
             for (int i = 0; i < newSources.Count; i++)
             {

@@ -1,5 +1,5 @@
-// Stand-in for the LogicNP.CryptoLicensing licence-validation library. It REFUSES EVERY KEY,
-// ALWAYS: Status is NotValid for any key, and no key counts as another product's. With it the
+// Stand-in for the LogicNP.CryptoLicensing licence-validation library. It refuses every key,
+// always: Status is NotValid for any key, and no key counts as another product's. With it the
 // program's only way in is the trial.
 using System;
 
