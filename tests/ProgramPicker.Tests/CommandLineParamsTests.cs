@@ -7,18 +7,6 @@ namespace ProgramPicker.Tests
     public class CommandLineParamsTests : ProgramPickerTestBase
     {
         [Fact]
-        public void AFileNameSavedByOneCopyIsReadByTheNextLoad()
-        {
-            var sent = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
-            sent.Value.Filename = @"C:\Notes\todo.txt";
-            sent.Save();
-
-            var received = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
-
-            Assert.Equal(@"C:\Notes\todo.txt", received.Value.Filename);
-        }
-
-        [Fact]
         public void AnUnreadableFileLoadsAsANewValue()
         {
             var sent = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);

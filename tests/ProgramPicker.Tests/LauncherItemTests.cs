@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using Efk.Common.Wpf;
 using Xunit;
 
 namespace ProgramPicker.Tests
@@ -48,6 +49,34 @@ namespace ProgramPicker.Tests
             var item = new LauncherItem { Index = LauncherItem.CalculateIndex(group, TilePerRow.Tiles4, key) };
 
             Assert.Equal(displaySlot, item.GetActualIndex(TilePerRow.Tiles4));
+        }
+
+        /// <summary>
+        /// Pinning as MainWindow does it: an item added to All and announced is in the option
+        /// file; the first load turns a TempExpanded item into a Collapsed one. The instance is
+        /// cached for the process, so this is the only test that loads it.
+        /// </summary>
+        [Fact]
+        public void PinnedItemsAreSavedAndATempExpandedItemLoadsCollapsed()
+        {
+            var file = OptionFile<LauncherItems>.Load("LauncherItems2");
+            file.Value.All.Add(new LauncherItem { Name = "Notes", ExeFile = "notes.exe", Index = 1, ChildrenState = Thumb.ChildThumbState.TempExpanded });
+            file.Value.All.Add(new LauncherItem { Name = "Editor", ExeFile = "editor.exe", Index = 2, ChildrenState = Thumb.ChildThumbState.Expanded });
+            file.Save();
+
+            var launcherItems = LauncherItems.getInstance();
+            Assert.Equal(Thumb.ChildThumbState.Collapsed, launcherItems.All[0].ChildrenState);
+            Assert.Equal(Thumb.ChildThumbState.Expanded, launcherItems.All[1].ChildrenState);
+
+            launcherItems.All.Add(new LauncherItem { Name = "todo.txt", ExeFile = @"C:\Notes\todo.txt", Index = 45, IsFile = true });
+            launcherItems.NotifyChanged();
+
+            var stored = OptionFile<LauncherItems>.Load("LauncherItems2").Value.All;
+            Assert.Equal(3, stored.Count);
+            Assert.Equal("todo.txt", stored[2].Name);
+            Assert.Equal(@"C:\Notes\todo.txt", stored[2].ExeFile);
+            Assert.Equal(45, stored[2].Index);
+            Assert.True(stored[2].IsFile);
         }
     }
 }

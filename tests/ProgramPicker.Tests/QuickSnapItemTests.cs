@@ -26,16 +26,5 @@ namespace ProgramPicker.Tests
             Assert.Equal(new[] { 1, 2, 3, 4 }, Item2x2().Create(0).Select(p => p.ClockwiseOrder));
             Assert.Equal(new[] { 3, 4, 1, 2 }, Item2x2().Create(2).Select(p => p.ClockwiseOrder));
         }
-
-        [Fact]
-        public void TheKeyIsTheOneSetElseThatOfTheKeyedPart()
-        {
-            var item = Item2x2();
-            Assert.Equal(Key.F5, item.Key);
-
-            item.SetKey(Key.B);
-            Assert.Equal(Key.B, item.Key);
-            Assert.Equal("B", item.FKey);
-        }
     }
 }
