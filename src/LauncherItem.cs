@@ -323,7 +323,7 @@ namespace ProgramPicker
                 uint processId;
                 uint threadProcessId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(thumb.Handle, out processId);
 
-                var process = System.Diagnostics.Process.GetProcessById((int)processId);
+                using var process = System.Diagnostics.Process.GetProcessById((int)processId);
                 var isAdmin = IsUserAdministrator(process);
                 var processFileName = ProgramPicker.IconHelper.GetMainModuleFilepath((int)processId, process);
                 if (processFileName == null || string.IsNullOrEmpty(processFileName)) return null;

@@ -639,11 +639,11 @@ namespace ProgramPicker
                                 bool isAdmin = thumb.LauncherItem.IsAdmin;
                                 if (isAdmin)
                                 {
-                                    Process.Start(toRun);
+                                    Process.Start(toRun)?.Dispose();
                                 }
                                 else
                                 {
-                                    Process p = new Process
+                                    using Process p = new Process
                                     {
                                         StartInfo = new ProcessStartInfo
                                         {

@@ -62,10 +62,10 @@ namespace ProgramPicker
 
             if (lettersPerPage > 1)
             {
-                // With more than one letter per page, numbers are grouped in fours: (1+3)/4 = 1,
-                // (4+3)/4 = 1.75 truncates to 1, and (5+3)/4 = 2. So pages 1 to 4 share key 1 and
-                // pages 5 to 8 share key 2.
-                pageNo = (int)( (((double)pageNo) + 3) / 4.0);
+                // With more than one letter per page, numbers are grouped by that count. With four:
+                // (1+3)/4 = 1, (4+3)/4 = 1.75 truncates to 1, and (5+3)/4 = 2. So pages 1 to 4
+                // share key 1 and pages 5 to 8 share key 2.
+                pageNo = (int)( (((double)pageNo) + lettersPerPage - 1) / lettersPerPage);
             }
 
             string text;
@@ -81,7 +81,7 @@ namespace ProgramPicker
         {
             if (lettersPerPage > 1)
             {
-                pageNo = (int)( (((double)pageNo) + 3) / 4.0);
+                pageNo = (int)( (((double)pageNo) + lettersPerPage - 1) / lettersPerPage);
             }
 
             var instance = getInstance();
@@ -97,7 +97,7 @@ namespace ProgramPicker
         {
             if (lettersPerPage > 1)
             {
-                pageNo = (int)( (((double)pageNo) + 3) / 4.0);
+                pageNo = (int)( (((double)pageNo) + lettersPerPage - 1) / lettersPerPage);
             }
 
             var instance = getInstance();

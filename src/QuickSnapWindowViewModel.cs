@@ -184,7 +184,9 @@ namespace ProgramPicker {
             var screens = System.Windows.Forms.Screen.AllScreens;
 
             CurrentScreen = null;
-            // With no window or a single screen, CurrentScreen stays null and no neighbour is
+            LeftScreen = null;
+            RightScreen = null;
+            // With no window or a single screen, the three screens stay null and no neighbour is
             // looked up.
             if (ActiveWindow != IntPtr.Zero && screens.Length > 1) {
                 CurrentScreen = System.Windows.Forms.Screen.FromHandle(ActiveWindow);

@@ -95,7 +95,9 @@ namespace ProgramPicker
 				StartProcess("shutdown", "/s /t 00");
 				break;
 			case Thumb.ThumbType.SwitchUser:
-				StartProcess("shutdown", "/l");
+				// Disconnecting the current session shows the sign-in screen and keeps its programs
+				// running.
+				WTSDisconnectSession(IntPtr.Zero, -1, false);
 				break;
 			case Thumb.ThumbType.LogOff:
 				//サインイン中のユーザーをログオフさせる
@@ -126,8 +128,11 @@ namespace ProgramPicker
 		{
 			// Exceptions are not caught here, so a failed start reaches the caller after the
 			// windows have already closed.
-			System.Diagnostics.Process.Start(process, arguments);
+			System.Diagnostics.Process.Start(process, arguments)?.Dispose();
 		}
+
+		[System.Runtime.InteropServices.DllImport("wtsapi32.dll", SetLastError = true)]
+		private static extern bool WTSDisconnectSession(IntPtr hServer, int sessionId, bool bWait);
 
 		private void btnExit_Click(object sender, RoutedEventArgs e)
 		{

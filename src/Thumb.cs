@@ -535,7 +535,7 @@ namespace ProgramPicker
 
                     // GetProcessById throws when no process has that id. The catch below then sets
                     // MaxValue.
-                    System.Diagnostics.Process proc = System.Diagnostics.Process.GetProcessById((int)processId);
+                    using System.Diagnostics.Process proc = System.Diagnostics.Process.GetProcessById((int)processId);
                     if (proc != null)
                     {
                         StartTimeUtc = proc.StartTime.ToUniversalTime();

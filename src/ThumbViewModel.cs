@@ -245,7 +245,7 @@ namespace ProgramPicker
                 else if (sequenceNumber == 2)
                   letter = "c";
                 else letter = "d";
-                int pageNumber = (int)Math.Floor((this.model.PageNumber.Value - 1) / 4.0) + 1;
+                int pageNumber = (int)Math.Floor((this.model.PageNumber.Value - 1) / (double)this.model.LettersPerPageNumber) + 1;
                 return string.Format("Page {0}{1}", pageNumber, letter);
               }
             }

@@ -472,13 +472,15 @@ namespace ProgramPicker
 
                         if (!simplified && !isLauncherMode && noOfKeysPerGroup == 48)
                         {
-                            for (int i = 0; i < newThumbs.Count; i += noOfKeysPerGroup)
+                            // Each page holds noOfKeysPerGroup - 2 tiles here, since its two
+                            // command tiles are inserted below.
+                            for (int i = 0; i < newThumbs.Count; i += noOfKeysPerGroup - 2)
                             {
                                 if (i + 31 < newThumbs.Count)
                                 {
                                     // Three empty tiles go in at 31..33 and three at 43..45
                                     // because the later swap shifts each slot from 10 on by two.
-                                    // On the first page they end at 33..35 and 45..47, the slots
+                                    // On each page they end at 33..35 and 45..47, the slots
                                     // that fkeys_48 fills with BrowserBack.
                                     newThumbs.Insert(i + 31, new Thumb(IntPtr.Zero));
                                     newThumbs.Insert(i + 31, new Thumb(IntPtr.Zero));
@@ -710,6 +712,11 @@ namespace ProgramPicker
                                         {
                                             thumbFromLauncherItem.LauncherItem.SelectedLauncherThumb = thumbFromLauncherItem.ChildThumbs[n];
                                             thumbFromLauncherItem.RefreshTitle();
+                                            // A tile already in the item's own slot, such as an
+                                            // earlier item's copy, goes to the overflow list.
+                                            Thumb ownSlotThumb = newThumbs[launcherItemActualIndex];
+                                            if (ownSlotThumb.Handle != IntPtr.Zero || ownSlotThumb.LauncherItem != null)
+                                                itemsToPutOnOverflow.Add(new KeyValuePair<Thumb, int>(ownSlotThumb, launcherItemActualIndex));
                                             newThumbs[launcherItemActualIndex] = thumbFromLauncherItem;
                                         }
                                         else if (launcherItem.Index + n < newThumbs.Count)
@@ -722,10 +729,12 @@ namespace ProgramPicker
                                             // the copy next. Because its SelectedLauncherThumb is
                                             // set, it takes the single-slot branch.
                                             definedLauncherItems.Insert(j + 1, childLauncher);
-                                            int currentIndex = launcherItem.Index + n;
+                                            int currentIndex = childLauncher.GetActualIndex(tilePerRow);
                                             Thumb currentThumb = newThumbs[currentIndex];
                                             // A slot counts as free only if it has no window
-                                            // handle and no launcher item.
+                                            // handle and no launcher item. A tile already there
+                                            // goes to the overflow list and leaves the slot to the
+                                            // copy.
                                             if (currentThumb.Handle == IntPtr.Zero && currentThumb.LauncherItem == null)
                                             {
                                                 continue;
@@ -733,6 +742,7 @@ namespace ProgramPicker
                                             else
                                             {
                                                 itemsToPutOnOverflow.Add(new KeyValuePair<Thumb, int>(currentThumb, currentIndex));
+                                                newThumbs[currentIndex] = new Thumb(IntPtr.Zero);
                                             }
                                         }
                                     }

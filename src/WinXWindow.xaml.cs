@@ -144,9 +144,14 @@ namespace ProgramPicker
 			}
 
 			// The window is built only to reuse the key lookup and is never shown; Launching
-			// closes it for every tile but QuickSnap.
+			// closes it for every tile but QuickSnap, and the QuickSnap tile or a key with no
+			// tile leaves it to be closed here.
 			var window = new WinXWindow();
+			var closed = false;
+			window.Closed += (sender, e) => closed = true;
 			window.Launching(key);
+			if (!closed)
+				window.Close();
 		}
 
 		public void Launching(ThumbView thumbView)
@@ -233,7 +238,7 @@ namespace ProgramPicker
 		{
 			// Failures are swallowed; a tool that cannot start simply does nothing.
 			try {
-				System.Diagnostics.Process.Start(process, arguments);
+				System.Diagnostics.Process.Start(process, arguments)?.Dispose();
 			} catch (Exception) {
 			}
 		}
@@ -241,7 +246,7 @@ namespace ProgramPicker
 		private static void StartProcessAsAdmin(string process, string arguments)
 		{
 			try {
-				var p = new System.Diagnostics.Process();
+				using var p = new System.Diagnostics.Process();
 				p.StartInfo.FileName = process;
 				// The runas verb only takes effect through the shell, so UseShellExecute must stay
 				// true.

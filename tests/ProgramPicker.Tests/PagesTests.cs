@@ -29,6 +29,16 @@ namespace ProgramPicker.Tests
         }
 
         [Fact]
+        public void WithTwoLettersPagesSeventeenAndEighteenShareOneTitle()
+        {
+            Pages.SetPageText(17, "Docs", true, 2);
+
+            Assert.Equal("Docs", Pages.GetPageText(18, 2));
+            Assert.Null(Pages.GetPageText(16, 2));
+            Assert.Null(Pages.GetPageText(19, 2));
+        }
+
+        [Fact]
         public void AnEmptyTitleReadsAsNone()
         {
             Pages.SetPageText(20, "", true, 1);
