@@ -340,7 +340,7 @@ namespace ProgramPicker
                 var shortcutLink = "";
                 string programName = "";
                 string link = "";
-                GetAppLinkFromExe2(processFileName, ref programName, ref link);
+                GetAppLinkFromExe(processFileName, ref programName, ref link);
                 if (!string.IsNullOrEmpty(programName))
                     name = programName;
 
@@ -408,7 +408,7 @@ namespace ProgramPicker
         private static System.Collections.Generic.Dictionary<string, ShellLinkObjectWrapper> lookupLink = null;
         private static System.Collections.Generic.Dictionary<string, FolderItemWrapper> lookupLinkFileName = null;
 
-        private static void GetAppLinkFromExe2(string exePath, ref string programName, ref string linkPath)
+        private static void GetAppLinkFromExe(string exePath, ref string programName, ref string linkPath)
         {
             // The shortcut cache is built once on the first call and shared by all items.
             // Shortcuts created afterwards are not seen.
@@ -484,13 +484,13 @@ namespace ProgramPicker
                         // the scan.
                         try
                         {
-                            var fullFileName = System.IO.Path.GetDirectoryName(currFile);
+                            var folderPath = System.IO.Path.GetDirectoryName(currFile);
                             var fileName = System.IO.Path.GetFileName(currFile);
 
 
                             var shellObjectType = System.Type.GetTypeFromProgID("Shell.Application");
                             dynamic _shellObject = Activator.CreateInstance(shellObjectType);
-                            dynamic _folderItemsToExtract = _shellObject.NameSpace(fullFileName);
+                            dynamic _folderItemsToExtract = _shellObject.NameSpace(folderPath);
                             dynamic _folderItemToExtract = _folderItemsToExtract.ParseName(fileName);
                             if (_folderItemToExtract != null)
                             {

@@ -311,7 +311,7 @@ namespace ProgramPicker
         int previousTilesPerRow = -1;
         int previousNumberOfKeysInGroup = -1;
 
-        private TileOrder lastTimeOrder = TileOrder.AltTab;
+        private TileOrder lastTileOrder = TileOrder.AltTab;
 
         /// <summary>
         /// Refreshes only when the tile layout or tile order actually changed. The -1 starting
@@ -325,7 +325,7 @@ namespace ProgramPicker
             int numberOfKeysInGroup = CalculateNumberOfKeysInGroup;
 
             if (!(tilesPerRow == previousTilesPerRow && numberOfKeysInGroup == previousNumberOfKeysInGroup) ||
-                 !(this.lastTimeOrder == settings.TileOrder))
+                 !(this.lastTileOrder == settings.TileOrder))
             {
 
                 this.previousTilesPerRow = tilesPerRow;
@@ -333,13 +333,13 @@ namespace ProgramPicker
 
                 // A new tile order must be applied at once, so reordering is re-enabled for the
                 // refresh below.
-                bool orderChanged = !(this.lastTimeOrder == settings.TileOrder);
+                bool orderChanged = !(this.lastTileOrder == settings.TileOrder);
                 if (orderChanged)
                 {
                     this.allowToReorder = true;
                 }
 
-                this.lastTimeOrder = settings.TileOrder;
+                this.lastTileOrder = settings.TileOrder;
 
                 this.RefreshTiles(true);
             }
@@ -378,10 +378,10 @@ namespace ProgramPicker
             {
                 this.quickSnapWindow.Closed -= this.quickSnapWindow_Closed;
                 this.quickSnapWindow.AnimateOpacityStarted -= quickSnapWindow_AnimateOpacityStarted;
-                bool save = this.quickSnapWindow.Success;
+                bool success = this.quickSnapWindow.Success;
                 this.quickSnapWindow = null;
 
-                if (save)
+                if (success)
                 {
                     GlobalEvents.ClosePickerNow();
                     this.Visibility = Visibility.Visible;
@@ -396,14 +396,14 @@ namespace ProgramPicker
 
                         int clockwiseOrder = itemPart.ClockwiseOrder - 1;
                         int index = clockwiseOrder % item.Count;
-                        QuickSnapItem item1 = item.Create(index);
-                        item1[0].WindowHandle = qsw.WindowHandle;
+                        QuickSnapItem rotatedItem = item.Create(index);
+                        rotatedItem[0].WindowHandle = qsw.WindowHandle;
 
                         if (this.quickSnapPickerWindow != null) this.quickSnapPickerWindow.Close();
 
                         // With no launching key (QuickSnap opened from the power-user window
                         // passes Key.None), T is passed instead.
-                        this.quickSnapPickerWindow = new QuickSnapPickerWindow(item1, item1[1], qsw.Screen, true, 1, qsw.LaunchingKey == Key.None ? Key.T : qsw.LaunchingKey);
+                        this.quickSnapPickerWindow = new QuickSnapPickerWindow(rotatedItem, rotatedItem[1], qsw.Screen, true, 1, qsw.LaunchingKey == Key.None ? Key.T : qsw.LaunchingKey);
                         this.quickSnapPickerWindow.Closed += this.quickSnapPickerWindow_Closed;
                         this.quickSnapPickerWindow.ShowDialog();
                     }
@@ -616,10 +616,10 @@ namespace ProgramPicker
                         else
                         {
                             // Expand/contract
-                            LauncherItem tooExpand = LauncherItems.getInstance().All.FirstOrDefault(li => li.RunLink == thumb.LauncherItem.RunLink);
+                            LauncherItem toExpand = LauncherItems.getInstance().All.FirstOrDefault(li => li.RunLink == thumb.LauncherItem.RunLink);
                             // The stored item is looked up by RunLink, and the tiles refresh only
                             // when ExpandTiles reports a change.
-                            if (tooExpand != null && tooExpand.ExpandTiles(isTemporary: true))
+                            if (toExpand != null && toExpand.ExpandTiles(isTemporary: true))
                             {
                                 this.RefreshTiles(true);
                             }
@@ -1049,7 +1049,7 @@ namespace ProgramPicker
                         }
                         else
                         {
-                            List<Key> fKeyPressed = this.thumbs.FKeys;
+                            List<Key> fKeys = this.thumbs.FKeys;
 
                             if (e.Key == Key.Delete)
                             {
@@ -1072,7 +1072,7 @@ namespace ProgramPicker
                                     }
                                 }
                             }
-                            else if (fKeyPressed.Contains(e.Key) && this.fKeyDownTime.ContainsKey(e.Key))
+                            else if (fKeys.Contains(e.Key) && this.fKeyDownTime.ContainsKey(e.Key))
                             {
                                 DateTime fKeyDownTimePressed = this.fKeyDownTime[e.Key];
                                 if (fKeyDownTimePressed != DateTime.MinValue)
@@ -1088,15 +1088,15 @@ namespace ProgramPicker
                                             if (this.thumbs.Any(t => t.IsMenuShowing))
                                             {
                                                 //There is a menu showing
-                                                Thumb thumb1 = this.thumbs.FirstOrDefault(t => t.IsMenuShowing && t.MenuItems.Any(mi => mi.FKey == e.Key));
-                                                if (thumb1 != null && thumb1.IsMenuShowing)
+                                                Thumb menuThumb = this.thumbs.FirstOrDefault(t => t.IsMenuShowing && t.MenuItems.Any(mi => mi.FKey == e.Key));
+                                                if (menuThumb != null && menuThumb.IsMenuShowing)
                                                 {
                                                     // The menu is toggled closed before its action runs,
                                                     // so actions that open windows or refresh tiles
                                                     // start with no menu showing.
-                                                    thumb1.ToggleMenu(this.viewModel.IsLauncherMode, true);
+                                                    menuThumb.ToggleMenu(this.viewModel.IsLauncherMode, true);
 
-                                                    MenuItemEx menuItem = thumb1.MenuItems.FirstOrDefault(mi => mi.FKey == e.Key);
+                                                    MenuItemEx menuItem = menuThumb.MenuItems.FirstOrDefault(mi => mi.FKey == e.Key);
                                                     if (menuItem != null)
                                                     {
                                                         switch (menuItem.MenuItemType)
@@ -1114,18 +1114,18 @@ namespace ProgramPicker
                                                                 // Deferred through the dispatcher so the modal file
                                                                 // dialog opens after this key-up handler and its
                                                                 // finally block have finished.
-                                                                this.Dispatcher.BeginInvoke(new Action(() => { this.SelectAFileToPin(thumb1); }));
+                                                                this.Dispatcher.BeginInvoke(new Action(() => { this.SelectAFileToPin(menuThumb); }));
                                                                 break;
                                                             case MenuItemType.MoveApp:
-                                                                this.viewModel.BeginMoveThumb(thumb1);
+                                                                this.viewModel.BeginMoveThumb(menuThumb);
                                                                 break;
                                                             case MenuItemType.RemoveApp:
-                                                                this.viewModel.RemoveAppFromLauncher(thumb1);
+                                                                this.viewModel.RemoveAppFromLauncher(menuThumb);
                                                                 break;
                                                             case MenuItemType.Expand:
-                                                                if (thumb1.LauncherItem != null)
+                                                                if (menuThumb.LauncherItem != null)
                                                                 {
-                                                                    var li = LauncherItems.getInstance().All.FirstOrDefault(l => l.RunLink == thumb1.LauncherItem.RunLink);
+                                                                    var li = LauncherItems.getInstance().All.FirstOrDefault(l => l.RunLink == menuThumb.LauncherItem.RunLink);
                                                                     if (li != null)
                                                                     {
                                                                         li.ChildrenState = Thumb.ChildThumbState.Expanded;
@@ -1134,9 +1134,9 @@ namespace ProgramPicker
                                                                 }
                                                                 break;
                                                             case MenuItemType.Collapse:
-                                                                if (thumb1.LauncherItem != null)
+                                                                if (menuThumb.LauncherItem != null)
                                                                 {
-                                                                    var li = LauncherItems.getInstance().All.FirstOrDefault(l => l.RunLink == thumb1.LauncherItem.RunLink);
+                                                                    var li = LauncherItems.getInstance().All.FirstOrDefault(l => l.RunLink == menuThumb.LauncherItem.RunLink);
                                                                     if (li != null)
                                                                     {
                                                                         li.ChildrenState = Thumb.ChildThumbState.Collapsed;
@@ -1145,7 +1145,7 @@ namespace ProgramPicker
                                                                 }
                                                                 break;
                                                             case MenuItemType.AddEditPageTitle:
-                                                                if (thumb1.PageNumber != null)
+                                                                if (menuThumb.PageNumber != null)
                                                                 {
                                                                     // Page titles can be edited only in Launcher mode.
                                                                     // The edit window is modeless and the picker is
@@ -1153,8 +1153,8 @@ namespace ProgramPicker
                                                                     // FinishEditingPageTitle through the hook handlers.
                                                                     if (viewModel.IsLauncherMode)
                                                                     {
-                                                                        string pageText = Pages.GetPageText(thumb1.PageNumber == null ? (long?)null : (long)thumb1.PageNumber.Value, thumb1.LettersPerPageNumber);
-                                                                        this.viewModel.BeginEditPageTitle(thumb1, pageText);
+                                                                        string pageText = Pages.GetPageText(menuThumb.PageNumber == null ? (long?)null : (long)menuThumb.PageNumber.Value, menuThumb.LettersPerPageNumber);
+                                                                        this.viewModel.BeginEditPageTitle(menuThumb, pageText);
                                                                         EditTitleWindow editTitleWindow = this.editTitleWindow = new EditTitleWindow() { Title = "Title", Text = pageText };
                                                                         this.HideTheApp();
 
@@ -1162,13 +1162,13 @@ namespace ProgramPicker
                                                                         editTitleWindow.Show();
                                                                     }
                                                                 }
-                                                                else if (thumb1.LauncherItem != null)
+                                                                else if (menuThumb.LauncherItem != null)
                                                                 {
-                                                                    string pageText = thumb1.LauncherItem.OverriddenTitle;
+                                                                    string pageText = menuThumb.LauncherItem.OverriddenTitle;
                                                                     if (string.IsNullOrEmpty(pageText))
-                                                                        pageText = thumb1.LauncherItem.Name;
+                                                                        pageText = menuThumb.LauncherItem.Name;
 
-                                                                    this.viewModel.BeginEditPageTitle(thumb1, pageText);
+                                                                    this.viewModel.BeginEditPageTitle(menuThumb, pageText);
                                                                     EditTitleWindow editTitleWindow = this.editTitleWindow = new EditTitleWindow() { Title = "Title", Text = pageText };
                                                                     this.HideTheApp();
 
@@ -1612,8 +1612,8 @@ namespace ProgramPicker
                     }
                     else
                     {
-                        List<Key> fKeyPressed = this.thumbs.FKeys;
-                        if (fKeyPressed.Contains(e.Key))
+                        List<Key> fKeys = this.thumbs.FKeys;
+                        if (fKeys.Contains(e.Key))
                         {
                             foreach (ThumbViewModel thumbViewModel in this.viewModel.ThumbsViewModels)
                             {
@@ -1746,9 +1746,9 @@ namespace ProgramPicker
         /// FillBehavior.Stop drops the animated opacity once the fade ends. The next step then
         /// hides the window and resets every opacity to 1.
         /// </summary>
-        private void step1Aniamtion_Completed(object sender, EventArgs e)
+        private void step1Animation_Completed(object sender, EventArgs e)
         {
-            DoubleAnimation fadeIn = new DoubleAnimation()
+            DoubleAnimation fadeOut = new DoubleAnimation()
             {
                 From = 1,
                 To = 0.5,
@@ -1756,8 +1756,8 @@ namespace ProgramPicker
                 FillBehavior = FillBehavior.Stop
             };
 
-            fadeIn.Completed += this.step2Animation_Completed;
-            this.BeginAnimation(MainWindow.OpacityProperty, fadeIn);
+            fadeOut.Completed += this.step2Animation_Completed;
+            this.BeginAnimation(MainWindow.OpacityProperty, fadeOut);
         }
 
         private void step2Animation_Completed(object sender, EventArgs e)
@@ -2026,19 +2026,19 @@ namespace ProgramPicker
                     }
                     else
                     {
-                        int intermedaryNumber = Pagenumber % 4;
-                        string leterInAlphabetRange = "a";
-                        if (intermedaryNumber == 1)
-                            leterInAlphabetRange = "a";
-                        else if (intermedaryNumber == 2)
-                            leterInAlphabetRange = "b";
-                        else if (intermedaryNumber == 3)
-                            leterInAlphabetRange = "c";
+                        int pageInGroup = Pagenumber % 4;
+                        string pageLetter = "a";
+                        if (pageInGroup == 1)
+                            pageLetter = "a";
+                        else if (pageInGroup == 2)
+                            pageLetter = "b";
+                        else if (pageInGroup == 3)
+                            pageLetter = "c";
                         else
-                            leterInAlphabetRange = "d";
+                            pageLetter = "d";
 
                         Pagenumber = (int)Math.Floor((this.thumbs.Group) / 4d) + 1;
-                        return String.Format("{0}{1}", Pagenumber, leterInAlphabetRange); 
+                        return String.Format("{0}{1}", Pagenumber, pageLetter); 
                     }
                 }
             }
@@ -2323,19 +2323,19 @@ namespace ProgramPicker
             {
                 if (thumb == null) return;
 
-                LauncherItems li = LauncherItems.getInstance();
+                LauncherItems launcherItems = LauncherItems.getInstance();
                 LauncherItem launcherItemToRemove = thumb.LauncherItem;
 
-                LauncherItem actualLauncherItem = li.All.FirstOrDefault(i =>
+                LauncherItem actualLauncherItem = launcherItems.All.FirstOrDefault(i =>
                          launcherItemToRemove != null && i.ExeFile == launcherItemToRemove.ExeFile
                               && i.Name == launcherItemToRemove.Name
                               && i.ShortcutLink == launcherItemToRemove.ShortcutLink);
                 if (actualLauncherItem != null)
                 {
-                    bool removed = li.All.Remove(actualLauncherItem);
+                    bool removed = launcherItems.All.Remove(actualLauncherItem);
                     if (removed)
                     {
-                        li.NotifyChanged();
+                        launcherItems.NotifyChanged();
                     }
                 }
             }
@@ -2560,25 +2560,25 @@ namespace ProgramPicker
         /// </summary>
         private void SwitcherModeNextWindow()
         {
-            IntPtr handle = Interop.GetForegroundWindow();
+            IntPtr foregroundHandle = Interop.GetForegroundWindow();
             SwitcherModeState.Instance.CheckWindowsStillOpen();
             ObservableCollection<ThumbViewModel> col = SwitcherModeState.Instance.Thumbs;
             if (col.Count == 0) return;
 
-            IntPtr handle1 = col[0].Handle;
+            IntPtr nextHandle = col[0].Handle;
 
-            ThumbViewModel foundViewModel = col.FirstOrDefault(item => object.Equals(item.Handle, handle));
+            ThumbViewModel foundViewModel = col.FirstOrDefault(item => object.Equals(item.Handle, foregroundHandle));
             if (foundViewModel != null)
             {
                 int index = col.IndexOf(foundViewModel) + 1;
                 if (index >= col.Count) index = 0;
 
-                handle1 = col[index].Handle;
+                nextHandle = col[index].Handle;
             }
 
-            if (ThumbView.FocusWindow(handle1))
+            if (ThumbView.FocusWindow(nextHandle))
             {
-                Debug.WriteLine("Focus Window = " + handle1.ToString());
+                Debug.WriteLine("Focus Window = " + nextHandle.ToString());
             }
         }
 

@@ -20,21 +20,21 @@ namespace ProgramPicker {
 
             // Compare actual screen width to primary monitor available worked size, and make the panel be the correct ratio. This is doing a lot of the work for device independent sizes.
             double dpiCorrectionActual = (double)SystemInformation.PrimaryMonitorMaximizedWindowSize.Width / (double)SystemInformation.PrimaryMonitorMaximizedWindowSize.Height;
-            double newWidth = width / dpiCorrectionActual;
-            double newHeight = height * dpiCorrectionActual;
+            double newHeight = width / dpiCorrectionActual;
+            double newWidth = height * dpiCorrectionActual;
 
             xOffset = 0;
             yOffset = 0;
             // Example: 1000 wide gives cells of (1000 - 75) / 4 = 231.25; with height 100 and
             // ratio 1.6, width shrinks to 160 and xOffset = 71.25 * 4 / 2 = 142.5, half the 285
             // spare.
-            if (newHeight <= width) {
-                xOffset = (width - newHeight) * 4  / 2;
-                width = newHeight;
+            if (newWidth <= width) {
+                xOffset = (width - newWidth) * 4  / 2;
+                width = newWidth;
 
             } else {
-                yOffset = (height - newWidth) * rows / 2;
-                height = newWidth;
+                yOffset = (height - newHeight) * rows / 2;
+                height = newHeight;
             }
         }
 
@@ -63,10 +63,10 @@ namespace ProgramPicker {
             foreach (UIElement child in InternalChildren) {
                 if (child is FrameworkElement) {
                     FrameworkElement element = (FrameworkElement)child;
-                    int row = i % 4; // 4 is the number of columns
-                    int col = (i-row) / 4;
-                    var x = xOffset + row * (width + gap);
-                    var y = yOffset + col * (height + gap);
+                    int column = i % 4; // 4 is the number of columns
+                    int row = (i-column) / 4;
+                    var x = xOffset + column * (width + gap);
+                    var y = yOffset + row * (height + gap);
                     element.Arrange(new Rect(x, y, width, height));
                     ++i;
                 }

@@ -59,7 +59,7 @@ namespace ProgramPicker {
             }
             this.viewModel = new ViewModel(this.thumbs, this.currentItem, rotateKey);
             this.DataContext = this.viewModel;
-            this.viewModel.ThumbViews.Launching += new EventHandlerT<ThumbView>(this.launching);
+            this.viewModel.ThumbViews.Launching += new EventHandlerT<ThumbView>(this.thumbViews_Launching);
             SystemProcessHook.Instance.Changed += new EventHandler(this.hook_Changed);
             this.Loaded += new RoutedEventHandler(this.QuickSnapPickerWindow_Loaded);
             this.thumbs.GroupChanged += new EventHandlerT<int>(this.thumbs_GroupChanged);
@@ -121,11 +121,11 @@ namespace ProgramPicker {
             // Snapshot handles and Current flags first. Shifting in place would overwrite a slot
             // before its old value is read.
             List<IntPtr> handles = new List<IntPtr>();
-            List<bool> windowStates = new List<bool>();
+            List<bool> currentFlags = new List<bool>();
             for (int i = 0; (i < this.currentItem.Count); i++) {
                 QuickSnapItemPart part = this.currentItem[i];
                 handles.Add(part.WindowHandle);
-                windowStates.Add(part.Current);
+                currentFlags.Add(part.Current);
             }
             for (int i = 0; (i < this.currentItem.Count); i++) {
                 QuickSnapItemPart part = this.currentItem[i];
@@ -135,7 +135,7 @@ namespace ProgramPicker {
                             + this.currentItem.Count) 
                             % this.currentItem.Count);
                 part.WindowHandle = handles[nextIndex];
-                part.Current = windowStates[nextIndex];
+                part.Current = currentFlags[nextIndex];
             }
             // Clears and re-adds the same parts in the same order, so the item's contents come out
             // unchanged.
@@ -156,7 +156,7 @@ namespace ProgramPicker {
         /// A thumb with a window snaps that window into the current slot and closes the dialog with
         /// true. A window-less next-group tile pages forward. Any other thumb does nothing.
         /// </summary>
-        private void launching(object sender, EventArgs<ThumbView> e) {
+        private void thumbViews_Launching(object sender, EventArgs<ThumbView> e) {
             ThumbView view = e.Value;
             ThumbViewModel vm = view.ViewModel;
             IntPtr handle = vm.Handle;
@@ -288,10 +288,10 @@ namespace ProgramPicker {
         }
         
         private void QuickSnapPickerWindow_Loaded(object sender, RoutedEventArgs e) {
-            FluidWrapPanel fwp = (Helpers.GetItemsPanel(this.listBox) as FluidWrapPanel);
-            if ((fwp != null)) {
+            FluidWrapPanel wrapPanel = (Helpers.GetItemsPanel(this.listBox) as FluidWrapPanel);
+            if ((wrapPanel != null)) {
                 // Lays tiles out four to a row.
-                fwp.SetTilesPerRow(4, 1);
+                wrapPanel.SetTilesPerRow(4, 1);
             }
             Settings s = Settings.getInstance();
             // Forces a full refresh on load. Process-change refreshes in hook_Changed are not

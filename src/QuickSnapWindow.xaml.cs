@@ -193,8 +193,8 @@ namespace ProgramPicker
             // Offsets are measured from the current screen's working area and clamped at 0, so a
             // window partly off its screen's top or left edge lands flush with the new screen's
             // edge.
-            double offsetR = Math.Max(rect.Left - currentScreen.WorkingArea.Left, 0);
-            double offsetB = Math.Max(rect.Top - currentScreen.WorkingArea.Top, 0);
+            double offsetLeft = Math.Max(rect.Left - currentScreen.WorkingArea.Left, 0);
+            double offsetTop = Math.Max(rect.Top - currentScreen.WorkingArea.Top, 0);
             double left = workingArea.Left;
             double top = workingArea.Top;
             double width = rect.Right - rect.Left;
@@ -203,13 +203,13 @@ namespace ProgramPicker
             // If the window would overflow the new screen, it is pushed back to that edge. For
             // example, with width 1920, window width 800 and offset 1500, 1500 + 800 > 1920 gives
             // offset 1920 - 800 = 1120. A window larger than the area gets offset 0.
-            if (top + offsetB + height > workingArea.Bottom)
-                offsetB = Math.Max(workingArea.Height - height, 0);
-            if (left + offsetR + width > workingArea.Right)
-                offsetR = Math.Max(workingArea.Width - width, 0);
+            if (top + offsetTop + height > workingArea.Bottom)
+                offsetTop = Math.Max(workingArea.Height - height, 0);
+            if (left + offsetLeft + width > workingArea.Right)
+                offsetLeft = Math.Max(workingArea.Width - width, 0);
 
-            left += offsetR;
-            top += offsetB;
+            left += offsetLeft;
+            top += offsetTop;
             DWM.SetWindowPos(hwnd, IntPtr.Zero, (int)left, (int)top, (int)width, (int)height, DWM.SetWindowPosFlags.SWP_NOZORDER | DWM.SetWindowPosFlags.SWP_SHOWWINDOW);
 
             // Reapplies the captured state on the new screen. A normal window gets no extra call.
@@ -319,17 +319,17 @@ namespace ProgramPicker
         /// X=50 Y=0 W=50 H=100 gives left 960, top 0, width 960, height 1040. Returns null when
         /// activeWindow is zero and no screen is passed.
         /// </summary>
-        public static Screen ResizeWindow(QuickSnapItemPart pp, IntPtr activeWindow, Screen screen = null)
+        public static Screen ResizeWindow(QuickSnapItemPart part, IntPtr activeWindow, Screen screen = null)
         {
             if (activeWindow != IntPtr.Zero)
             {
                 if (screen == null) screen = Screen.FromHandle(activeWindow);
                 var wa = screen.WorkingArea;
 
-                double left = wa.Left + wa.Width * (pp.X / 100d);
-                double top = wa.Top + wa.Height * (pp.Y / 100d);
-                double width = wa.Width * (pp.Width / 100d);
-                double height = wa.Height * (pp.Height / 100d);
+                double left = wa.Left + wa.Width * (part.X / 100d);
+                double top = wa.Top + wa.Height * (part.Y / 100d);
+                double width = wa.Width * (part.Width / 100d);
+                double height = wa.Height * (part.Height / 100d);
 
                 // Fractional pixels are truncated by the int casts in SetWindowPos.
                 SetWindowPos(activeWindow, left, top, width, height);

@@ -581,14 +581,14 @@ namespace ProgramPicker
             OnChanged();
         }
         //-------------------------------------------------------------------
-        public static bool IsEqual(Thumb thumb1, Thumb thumbs2)
+        public static bool IsEqual(Thumb thumb1, Thumb thumb2)
         {
             // Thumbs match when they are the same reference or share a non-zero handle. Two
             // distinct thumbs without a window never match, even with the same launcher item.
-            return (thumb1 == thumbs2 ||
-                (thumb1 != null && thumbs2 != null
+            return (thumb1 == thumb2 ||
+                (thumb1 != null && thumb2 != null
                 && thumb1.Handle != IntPtr.Zero
-                && thumb1.Handle == thumbs2.Handle));
+                && thumb1.Handle == thumb2.Handle));
         }
         #endregion
     }

@@ -175,7 +175,7 @@ namespace ProgramPicker
     {
       if (handle != IntPtr.Zero)
       {
-        ForceWindowIntoForeground_2(handle, activate);
+        ForceWindowIntoForeground_NotParents(handle, activate);
         return true;
       }
 
@@ -201,8 +201,8 @@ namespace ProgramPicker
           Efk.Common.Wpf.Interop.ShowWindow(hWnd, 9); // SW_RESTORE
         }
 
-        uint windowProcessId;
-        IconHelper.GetWindowThreadProcessId(hWnd, out windowProcessId);
+        uint hWndProcessId;
+        IconHelper.GetWindowThreadProcessId(hWnd, out hWndProcessId);
 
         uint currentThreadId = Efk.Common.Wpf.Interop.GetCurrentThreadId();
         IntPtr foregroundWindow = Efk.Common.Wpf.Interop.GetForegroundWindow();
@@ -210,20 +210,20 @@ namespace ProgramPicker
         uint foregroundProcessId;
         uint foregroundThreadId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(foregroundWindow, out foregroundProcessId);
 
-        uint hWndProcessId;
-        uint hWndThreadId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(window, out hWndProcessId);
+        uint windowProcessId;
+        uint windowThreadId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(window, out windowProcessId);
 
         // Sharing input with the foreground thread and the target's thread lets
         // SetForegroundWindow succeed from this process. Each attach is undone below under the
         // same condition.
         if (!(currentThreadId == foregroundThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(currentThreadId, foregroundThreadId, true);
-        if (!(hWndThreadId == currentThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(hWndThreadId, currentThreadId, true);
+        if (!(windowThreadId == currentThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(windowThreadId, currentThreadId, true);
 
-        uint oldActiveWindow = 0;
+        uint oldForegroundLockTimeout = 0;
         uint dontCare = 0;
         // The foreground lock timeout is read, set to zero for the switch, and written back
         // afterward.
-        Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref oldActiveWindow, 0);
+        Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref oldForegroundLockTimeout, 0);
         Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_SETFOREGROUNDLOCKTIMEOUT, 0, ref dontCare, 0);
 
         Efk.Common.Wpf.Interop.LockSetForegroundWindow(Efk.Common.Wpf.Interop.LSFW_UNLOCK);
@@ -231,20 +231,20 @@ namespace ProgramPicker
 
         // A process id of 0 skips activation, but the timeout is still restored and the threads
         // detached.
-        if (windowProcessId != 0)
+        if (hWndProcessId != 0)
         {
-          Microsoft.VisualBasic.Interaction.AppActivate((int)windowProcessId);
+          Microsoft.VisualBasic.Interaction.AppActivate((int)hWndProcessId);
           DWM.BringWindowToTop(hWnd);
           Efk.Common.Wpf.Interop.SetForegroundWindow(hWnd);
         }
-        Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_SETFOREGROUNDLOCKTIMEOUT, 0, ref oldActiveWindow, 0);
+        Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_SETFOREGROUNDLOCKTIMEOUT, 0, ref oldForegroundLockTimeout, 0);
 
         if (!(currentThreadId == foregroundThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(currentThreadId, foregroundThreadId, false);
-        if (!(hWndThreadId == currentThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(hWndThreadId, currentThreadId, false);
+        if (!(windowThreadId == currentThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(windowThreadId, currentThreadId, false);
       }
     }
 
-    private static void ForceWindowIntoForeground_2(IntPtr window, bool activate, bool top = true)
+    private static void ForceWindowIntoForeground_NotParents(IntPtr window, bool activate, bool top = true)
     {
       // Same steps as ForceWindowIntoForeground, applied only to the given window and not its
       // parents.
@@ -256,8 +256,8 @@ namespace ProgramPicker
           Efk.Common.Wpf.Interop.ShowWindow(hWnd, 9); // SW_RESTORE
         }
 
-        uint windowProcessId;
-        IconHelper.GetWindowThreadProcessId(hWnd, out windowProcessId);
+        uint hWndProcessId;
+        IconHelper.GetWindowThreadProcessId(hWnd, out hWndProcessId);
 
         uint currentThreadId = Efk.Common.Wpf.Interop.GetCurrentThreadId();
         IntPtr foregroundWindow = Efk.Common.Wpf.Interop.GetForegroundWindow();
@@ -265,30 +265,30 @@ namespace ProgramPicker
         uint foregroundProcessId;
         uint foregroundThreadId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(foregroundWindow, out foregroundProcessId);
 
-        uint hWndProcessId;
-        uint hWndThreadId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(window, out hWndProcessId);
+        uint windowProcessId;
+        uint windowThreadId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(window, out windowProcessId);
 
         if (!(currentThreadId == foregroundThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(currentThreadId, foregroundThreadId, true);
-        if (!(hWndThreadId == currentThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(hWndThreadId, currentThreadId, true);
+        if (!(windowThreadId == currentThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(windowThreadId, currentThreadId, true);
 
-        uint oldActiveWindow = 0;
+        uint oldForegroundLockTimeout = 0;
         uint dontCare = 0;
-        Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref oldActiveWindow, 0);
+        Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref oldForegroundLockTimeout, 0);
         Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_SETFOREGROUNDLOCKTIMEOUT, 0, ref dontCare, 0);
 
         Efk.Common.Wpf.Interop.LockSetForegroundWindow(Efk.Common.Wpf.Interop.LSFW_UNLOCK);
         Efk.Common.Wpf.Interop.AllowSetForegroundWindow(-1); // ASFW_ANY
 
-        if (windowProcessId != 0)
+        if (hWndProcessId != 0)
         {
-          Microsoft.VisualBasic.Interaction.AppActivate((int)windowProcessId);
+          Microsoft.VisualBasic.Interaction.AppActivate((int)hWndProcessId);
           DWM.BringWindowToTop(hWnd);
           Efk.Common.Wpf.Interop.SetForegroundWindow(hWnd);
         }
-        Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_SETFOREGROUNDLOCKTIMEOUT, 0, ref oldActiveWindow, 0);
+        Efk.Common.Wpf.Interop.SystemParametersInfo(Efk.Common.Wpf.Interop.SPI.SPI_SETFOREGROUNDLOCKTIMEOUT, 0, ref oldForegroundLockTimeout, 0);
 
         if (!(currentThreadId == foregroundThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(currentThreadId, foregroundThreadId, false);
-        if (!(hWndThreadId == currentThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(hWndThreadId, currentThreadId, false);
+        if (!(windowThreadId == currentThreadId)) Efk.Common.Wpf.Interop.AttachThreadInput(windowThreadId, currentThreadId, false);
       }
     }
 
@@ -329,7 +329,7 @@ namespace ProgramPicker
       if (this.LongHold != null)
         this.LongHold(this, new EventArgs<ThumbView>(this));
       else if (this.ViewModel != null)
-        this.ViewModel.LongHoldDeteted();
+        this.ViewModel.LongHoldDetected();
     }
 
     private void ItemControl_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

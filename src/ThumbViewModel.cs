@@ -341,7 +341,7 @@ namespace ProgramPicker
     {
       this.OnLaunching();
     }
-    public void LongHoldDeteted()
+    public void LongHoldDetected()
     {
       this.OnLongHold();
     }

@@ -29,7 +29,7 @@ namespace ProgramPicker
         private List<Key> fkeys_24 = new List<Key>();
         private List<Key> fkeys_48 = new List<Key>();
 
-        private List<IntPtr> tempThumbs = new List<IntPtr>();
+        private List<IntPtr> windowHandles = new List<IntPtr>();
         private Object myLock = new object();
         private bool simplified = false;
 
@@ -270,7 +270,7 @@ namespace ProgramPicker
                     // inside Refresh, and Monitor locks are re-entrant, so this does not block.
                     lock (myLock)
                     {
-                        tempThumbs.Add(hWnd);
+                        windowHandles.Add(hWnd);
                     }
                 }
             }
@@ -339,7 +339,7 @@ namespace ProgramPicker
                         Clear();
                     }
 
-                    tempThumbs.Clear();
+                    windowHandles.Clear();
 
                     IntPtr hWndPrevious = IntPtr.Zero;
 
@@ -361,12 +361,12 @@ namespace ProgramPicker
                         if (lastHWND != IntPtr.Zero && ShowTheWindow(lastHWND))
                         {
                             GlobalState.LastValidHWND = lastHWND;
-                            tempThumbs.Remove(lastHWND);
-                            tempThumbs.Add(lastHWND);
+                            windowHandles.Remove(lastHWND);
+                            windowHandles.Add(lastHWND);
                         }
                     }
                     else
-                        tempThumbs.Clear();
+                        windowHandles.Clear();
 
                     // After a forced Clear this is empty, so every window gets a new Thumb.
                     // Otherwise existing Thumb objects are reused by handle.
@@ -379,12 +379,12 @@ namespace ProgramPicker
 
                     List<Thumb> newThumbs = new List<Thumb>();
 
-                    Thumb thumb1 = null;
-                    foreach (var hWnd in tempThumbs)
+                    Thumb windowThumb = null;
+                    foreach (var hWnd in windowHandles)
                     {
-                        if (!existingThumbDict.TryGetValue(hWnd, out thumb1))
+                        if (!existingThumbDict.TryGetValue(hWnd, out windowThumb))
                         {
-                            thumb1 = new Thumb(hWnd);
+                            windowThumb = new Thumb(hWnd);
                         }
 
                         long ticks;
@@ -393,9 +393,9 @@ namespace ProgramPicker
                             order[hWnd] = orderIndex++;
                         }
 
-                        newThumbs.Add(thumb1);
+                        newThumbs.Add(windowThumb);
                     }
-                    tempThumbs.Clear();
+                    windowHandles.Clear();
 
                     if (tileOrder == TileOrder.LaunchOrder)
                     {
@@ -500,7 +500,7 @@ namespace ProgramPicker
                         /**Add Sticky Commands */
                         for (int i = firstSetToShortcut; i < newThumbs.Count; i += noOfKeysPerGroup)
                         {
-                            int increment = i;
+                            int insertIndex = i;
                             if (!simplified)
                             {
                                 Thumb miniCommandWinThumb = null;
@@ -514,8 +514,8 @@ namespace ProgramPicker
                                 else
                                     miniCommandWinThumb = new Thumb(IntPtr.Zero) { Type = Thumb.ThumbType.WinXCommand };
 
-                                newThumbs.Insert(increment, miniCommandWinThumb);
-                                increment++;
+                                newThumbs.Insert(insertIndex, miniCommandWinThumb);
+                                insertIndex++;
                             }
 
                             Thumb newGroupThumb = null;
@@ -527,7 +527,7 @@ namespace ProgramPicker
                             else
                                 newGroupThumb = new Thumb(IntPtr.Zero) { Type = Thumb.ThumbType.NextGroup };
 
-                            newThumbs.Insert(increment, newGroupThumb);
+                            newThumbs.Insert(insertIndex, newGroupThumb);
                         }
 
                         /**Add Blank Thumbs */

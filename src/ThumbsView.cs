@@ -96,16 +96,16 @@ namespace ProgramPicker
     /// </summary>
     public static ThumbView Create(Thumb.ThumbType type, Key? fKey = null)
     {
-      Thumb winX = new Thumb(IntPtr.Zero) { Type = type };
-      if (fKey.HasValue) winX.FKey = fKey.Value;
+      Thumb thumb = new Thumb(IntPtr.Zero) { Type = type };
+      if (fKey.HasValue) thumb.FKey = fKey.Value;
 
-      ThumbViewModel viewModel = new ThumbViewModel(winX);
+      ThumbViewModel viewModel = new ThumbViewModel(thumb);
 
-      ThumbView thumbViewWinX = new ThumbView();
-      thumbViewWinX.Initialise(viewModel);
+      ThumbView thumbView = new ThumbView();
+      thumbView.Initialise(viewModel);
 
 
-      return thumbViewWinX;
+      return thumbView;
     }
   }
 }

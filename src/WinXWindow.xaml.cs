@@ -256,8 +256,8 @@ namespace ProgramPicker
 
 				p.Start();
 
-			} catch (Exception exep) {
-				MessageBox.Show(exep.Message);
+			} catch (Exception ex) {
+				MessageBox.Show(ex.Message);
 			}
 		}
 
