@@ -285,8 +285,7 @@ namespace ProgramPicker
                     identity = new System.Security.Principal.WindowsIdentity(tokenHandle);
                     System.Security.Principal.WindowsPrincipal principal =
                             new System.Security.Principal.WindowsPrincipal(identity);
-                    bool result = principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
-                    return result;
+                    return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
                 }
                 finally
                 {
@@ -321,7 +320,7 @@ namespace ProgramPicker
             else
             {
                 uint processId;
-                uint threadProcessId = Efk.Common.Wpf.Interop.GetWindowThreadProcessId(thumb.Handle, out processId);
+                Efk.Common.Wpf.Interop.GetWindowThreadProcessId(thumb.Handle, out processId);
 
                 using var process = System.Diagnostics.Process.GetProcessById((int)processId);
                 var isAdmin = IsUserAdministrator(process);
@@ -444,8 +443,7 @@ namespace ProgramPicker
                 // unchanged when no shortcut targets this executable.
                 programName = null;
 
-                ShellLinkObjectWrapper shellLinkWrapper = null;
-                if ((lookupLink.TryGetValue(targetExePath, out shellLinkWrapper)))
+                if ((lookupLink.TryGetValue(targetExePath, out _)))
                 {
                     FolderItemWrapper folderItemWrapper;
                     if ((lookupLinkFileName.TryGetValue(targetExePath, out folderItemWrapper)))

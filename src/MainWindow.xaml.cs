@@ -549,7 +549,6 @@ namespace ProgramPicker
                 // Move: the moved item comes from LauncherItems.All. The loop therefore removes it
                 // by its ExeFile and also removes whatever occupies the target index, then re-adds
                 // it once with the new index.
-                int numKeysPerGroup = this.thumbs.NumberOfKeysPerGroup;
                 LauncherItems launcherItems = LauncherItems.getInstance();
                 var tpr = Settings.getInstance().TilePerRow;
                 int index = LauncherItem.CalculateIndex(this.thumbs.Group, tpr, thumb.FKey);
@@ -690,7 +689,6 @@ namespace ProgramPicker
         /// </summary>
         private void PickPendingLauncherItemKey(Key fKey)
         {
-            int numKeysPerGroup = this.thumbs.NumberOfKeysPerGroup;
             LauncherItems launcherItems = LauncherItems.getInstance();
             var tpr = Settings.getInstance().TilePerRow;
             int index = LauncherItem.CalculateIndex(this.thumbs.Group, tpr, fKey);
@@ -850,7 +848,6 @@ namespace ProgramPicker
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
-            bool containerIsActive = Keyboard.FocusedElement is ListBoxItem;
             base.OnKeyDown(e);
             if (e.Handled) return;
         }
@@ -1153,7 +1150,7 @@ namespace ProgramPicker
                                                                     // FinishEditingPageTitle through the hook handlers.
                                                                     if (viewModel.IsLauncherMode)
                                                                     {
-                                                                        string pageText = Pages.GetPageText(menuThumb.PageNumber == null ? (long?)null : (long)menuThumb.PageNumber.Value, menuThumb.LettersPerPageNumber);
+                                                                        string pageText = Pages.GetPageText(menuThumb.PageNumber, menuThumb.LettersPerPageNumber);
                                                                         this.viewModel.BeginEditPageTitle(menuThumb, pageText);
                                                                         EditTitleWindow editTitleWindow = this.editTitleWindow = new EditTitleWindow() { Title = "Title", Text = pageText };
                                                                         this.HideTheApp();
@@ -1738,7 +1735,6 @@ namespace ProgramPicker
 
         private void globalEvents_ClosePicker(object sender, EventArgs<ThumbView> e)
         {
-            ThumbView thumbView = e.Value;
             this.HideTheApp();
         }
 

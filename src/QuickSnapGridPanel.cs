@@ -40,18 +40,11 @@ namespace ProgramPicker {
 
         protected override Size MeasureOverride(Size availableSize) {
             CalculateSize(availableSize, out double width, out double height, out double xOffset, out double yOffset);
-            int i = 0;
             foreach (UIElement child in InternalChildren) {
                 if (child is FrameworkElement) {
                     FrameworkElement element = (FrameworkElement)child;
-                    // row is the position across and col the line down.
-                    int row = i % 4; // 4 is the number of columns
-                    int col = (i-row) / 4;
-                    var x = xOffset + row * (width + gap);
-                    var y = yOffset + col * (height + gap);
                     var size = new Size(width, height);
                     element.Measure(size);
-                    ++i;
                 }
             }
             return availableSize;

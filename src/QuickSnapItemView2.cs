@@ -20,8 +20,7 @@ namespace ProgramPicker {
         /// </summary>
         public System.Windows.Input.Key Key {
             get {
-                QuickSnapItem view = (QuickSnapItem)this.DataContext;
-                return view.Key;
+                return ((QuickSnapItem)this.DataContext).Key;
             }
         }
         

@@ -93,13 +93,10 @@ namespace ProgramPicker {
                 this.Rotate();
                 return true;
             }
-            List<Key> fkeys = this.thumbs.FKeys;
-            if (fkeys.Contains(key)) {
-                foreach (ThumbView i in this.viewModel.ThumbViews) {
-                    ThumbViewModel tvm = i.ViewModel;
-                    Thumb t = tvm.Model;
-                    if (t.FKey == key) {
-                        i.Launch();
+            if (this.thumbs.FKeys.Contains(key)) {
+                foreach (ThumbView view in this.viewModel.ThumbViews) {
+                    if (view.ViewModel.Model.FKey == key) {
+                        view.Launch();
                         return true;
                     }
                 }
@@ -202,7 +199,6 @@ namespace ProgramPicker {
         }
         
         protected override void OnKeyDown(KeyEventArgs e) {
-            bool isListBoxItem = (Keyboard.FocusedElement is ListBoxItem);
             // Tab and Shift+Tab page between groups. Marking them handled keeps base from moving
             // focus.
             if ((e.Key == Key.Tab)) {

@@ -45,7 +45,6 @@ namespace ProgramPicker
 				thumbView.Launching += thumbView_Launching;
 				var viewModel = thumbView.ViewModel;
 				viewModel.AllowNoFKeyBackground = true;
-				var model = viewModel.Model;
 			}
 		}
 

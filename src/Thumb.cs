@@ -531,7 +531,7 @@ namespace ProgramPicker
                 try
                 {
                     uint processId = 0;
-                    uint threadId = Interop.GetWindowThreadProcessId(Handle, out processId);
+                    Interop.GetWindowThreadProcessId(Handle, out processId);
 
                     // GetProcessById throws when no process has that id. The catch below then sets
                     // MaxValue.

@@ -230,7 +230,7 @@ namespace ProgramPicker
             // Titles longer than the buffer are cut off. The title is only used for the empty
             // check and the exact, case-sensitive name checks below.
             StringBuilder sb = new StringBuilder(200);
-            int txtLength = DWM.GetWindowText(hWnd, sb, sb.Capacity);
+            DWM.GetWindowText(hWnd, sb, sb.Capacity);
             string windowTitle = sb.ToString();
             if (string.IsNullOrEmpty(windowTitle))
                 return false;
@@ -341,8 +341,6 @@ namespace ProgramPicker
 
                     windowHandles.Clear();
 
-                    IntPtr hWndPrevious = IntPtr.Zero;
-
                     // Update the list of running processes
 
                     // Pass the handle to the callback.
@@ -387,8 +385,7 @@ namespace ProgramPicker
                             windowThumb = new Thumb(hWnd);
                         }
 
-                        long ticks;
-                        if (!order.TryGetValue(hWnd, out ticks))
+                        if (!order.TryGetValue(hWnd, out _))
                         {
                             order[hWnd] = orderIndex++;
                         }

@@ -51,8 +51,6 @@ namespace ProgramPicker
 
 			foreach (var thumbView in this.thumbs) {
 				thumbView.Launching += thumbView_Launching;
-				var viewModel = thumbView.ViewModel;
-				var model = viewModel.Model;
 			}
 		}
 
