@@ -79,8 +79,8 @@ namespace ProgramPicker
 		{
 			try
 			{
-				// Zero lets the OS pick the protocol; TLS 1.2 is added only to a fixed set.
-				if ((int)ServicePointManager.SecurityProtocol != 0)
+				// SystemDefault lets the OS pick the protocol; TLS 1.2 is added only to a fixed set.
+				if (ServicePointManager.SecurityProtocol != SecurityProtocolType.SystemDefault)
 					ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
 				using (var client = new WebClient())
@@ -155,7 +155,7 @@ namespace ProgramPicker
 
 				if (created)
 				{
-					OptionFile<CommandLineParams> file = OptionFile<CommandLineParams>.Load("CommandLineParams");
+					OptionFile<CommandLineParams> file = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
 					// Clears a name left by an earlier run so the first signal pins nothing stale.
 					file.Value.Filename = "";
 					file.Save();
@@ -174,7 +174,7 @@ namespace ProgramPicker
 						param = args[0];
 					}
 
-					OptionFile<CommandLineParams> file = OptionFile<CommandLineParams>.Load("CommandLineParams");
+					OptionFile<CommandLineParams> file = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
 					// Written before Set, since the waiting callback reads it on waking.
 					file.Value.Filename = param;
 					file.Save();
@@ -200,7 +200,7 @@ namespace ProgramPicker
 						// next signal.
 						if (main == null) return;
 
-						OptionFile<CommandLineParams> file = OptionFile<CommandLineParams>.Load("CommandLineParams");
+						OptionFile<CommandLineParams> file = OptionFile<CommandLineParams>.Load(CommandLineParams.UniqueName);
 						if (!string.IsNullOrEmpty(file.Value.Filename))
 						{
 							main.PinFileToLauncher(file.Value.Filename);

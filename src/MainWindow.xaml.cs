@@ -320,8 +320,8 @@ namespace ProgramPicker
         void settings_Changed(object sender, EventArgs e)
         {
             var settings = Settings.getInstance();
-            // An enum value of 0 maps to 4 tiles per row; every other value maps to 12.
-            int tilesPerRow = (int)settings.TilePerRow == 0 ? 4 : 12;
+            // Tiles4 maps to 4 tiles per row; every other value maps to 12.
+            int tilesPerRow = settings.TilePerRow == TilePerRow.Tiles4 ? 4 : 12;
             int numberOfKeysInGroup = CalculateNumberOfKeysInGroup;
 
             if (!(tilesPerRow == previousTilesPerRow && numberOfKeysInGroup == previousNumberOfKeysInGroup) ||
@@ -1503,7 +1503,7 @@ namespace ProgramPicker
                 }
                 else if (this.viewModel.IsEditingPageTitle)
                 {
-                    if (e.Key == Key.Return || e.Key == Key.Return)
+                    if (e.Key == Key.Return)
                     {
                         this.FinishEditingPageTitle();
                     }

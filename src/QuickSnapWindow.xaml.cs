@@ -231,8 +231,7 @@ namespace ProgramPicker
             DWM.WindowPlacement wp;
             if (DWM.GetWindowPlacement(hwnd, out wp))
             {
-                if (wp.ShowCmd == 3 ||
-                   wp.ShowCmd == 3)
+                if (wp.ShowCmd == (int)ShowWindowCommands.Maximize)
                 {
                     return true;
                 }

@@ -198,7 +198,7 @@ namespace ProgramPicker
         Efk.Common.Wpf.Interop.WINDOWPLACEMENT placement = new Efk.Common.Wpf.Interop.WINDOWPLACEMENT();
         if (Efk.Common.Wpf.Interop.GetWindowPlacement(hWnd, ref placement) && placement.ShowCmd == Efk.Common.Wpf.Interop.ShowWindowCommands.ShowMinimized)
         {
-          Efk.Common.Wpf.Interop.ShowWindow(hWnd, 9); // SW_RESTORE
+          Efk.Common.Wpf.Interop.ShowWindow(hWnd, (int)Efk.Common.Wpf.Interop.ShowWindowCommands.Restore);
         }
 
         uint hWndProcessId;
@@ -253,7 +253,7 @@ namespace ProgramPicker
         Efk.Common.Wpf.Interop.WINDOWPLACEMENT placement = new Efk.Common.Wpf.Interop.WINDOWPLACEMENT();
         if (Efk.Common.Wpf.Interop.GetWindowPlacement(hWnd, ref placement) && placement.ShowCmd == Efk.Common.Wpf.Interop.ShowWindowCommands.ShowMinimized)
         {
-          Efk.Common.Wpf.Interop.ShowWindow(hWnd, 9); // SW_RESTORE
+          Efk.Common.Wpf.Interop.ShowWindow(hWnd, (int)Efk.Common.Wpf.Interop.ShowWindowCommands.Restore);
         }
 
         uint hWndProcessId;
@@ -296,11 +296,11 @@ namespace ProgramPicker
     {
       Efk.Common.Wpf.Interop.SetForegroundWindow(window);
       Efk.Common.Wpf.Interop.WINDOWPLACEMENT placement = new Efk.Common.Wpf.Interop.WINDOWPLACEMENT();
-      // 9 restores a minimized window. Otherwise 5 shows it in its current state when activate is
-      // set.
+      // Restore brings back a minimized window. Otherwise 5 shows it in its current state when
+      // activate is set.
       if (Efk.Common.Wpf.Interop.GetWindowPlacement(window, ref placement) && placement.ShowCmd == Efk.Common.Wpf.Interop.ShowWindowCommands.ShowMinimized)
       {
-        Efk.Common.Wpf.Interop.ShowWindow(window, 9);
+        Efk.Common.Wpf.Interop.ShowWindow(window, (int)Efk.Common.Wpf.Interop.ShowWindowCommands.Restore);
       }
       else if (activate)
         Efk.Common.Wpf.Interop.ShowWindow(window, 5);
